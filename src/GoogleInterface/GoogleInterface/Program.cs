@@ -62,6 +62,7 @@ namespace GoogleInterface
                     LogErrorToFile("not valid: " + syncArguments.ToString());
                 }
                 Console.ReadKey();
+                System.Environment.Exit(1);
             }
             if (syncArguments.CommandType != null)
             {
