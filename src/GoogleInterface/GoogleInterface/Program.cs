@@ -801,7 +801,7 @@ namespace GoogleInterface
             {
                  ChirowritePath = System.IO.Directory.GetParent(ChirowritePath).ToString();
 
-                xDoc.Load(ChirowritePath + "\\chirowrite.exe.config");
+                xDoc.Load(Path.Combine(ChirowritePath, "chirowrite.exe.config"));
 
                 attr = xDoc.SelectSingleNode("configuration/appSettings/add[@key = 'dbserver']").Attributes["value"];
 

@@ -1,0 +1,1 @@
+{"access_token":"stand-in-access-token","token_type":"Bearer","expires_in":3599,"refresh_token":"stand-in-refresh-token","scope":"https://www.googleapis.com/auth/calendar","Issued":"2026-01-01T00:00:00","IssuedUtc":"2026-01-01T00:00:00Z"}

@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+
+// Lays Chirowrite out in a temporary folder as the README does: its config, GoogleInterface's build in GoogleInterface/,
+// the stand-in Google token in tokens/, and the SQL Server stand-in on a free port with a fresh database.
+sealed class Chirowrite : IDisposable
+{
+    static readonly string Build = AppContext.BaseDirectory;
+    static readonly string Root = Path.GetFullPath(Path.Combine(Build, "../../../../../"));
+    static readonly string Configuration = new DirectoryInfo(Path.Combine(Build, "..")).Name;
+
+    public readonly string Folder = Directory.CreateTempSubdirectory("chirowrite").FullName;
+    readonly Process server;
+
+    public Chirowrite(bool startServer = true)
+    {
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        File.WriteAllText(Path.Combine(Folder, "chirowrite.exe.config"),
+            File.ReadAllText(Path.Combine(Root, "stubs/chirowrite/chirowrite.exe.config")).Replace("127.0.0.1", "127.0.0.1," + port));
+        Copy(Path.Combine(Root, "src/GoogleInterface/GoogleInterface/bin", Configuration, "net10.0"), Path.Combine(Folder, "GoogleInterface"));
+        Copy(Path.Combine(Root, "stubs/google"), Path.Combine(Folder, "tokens"));
+        if (!startServer)
+            return;
+        string serverDll = Path.Combine(Root, "stubs/SqlServer/bin", Configuration, "net10.0/SqlServer.dll");
+        server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" {port} \"{Folder}/chirowrite.db\"") { RedirectStandardOutput = true });
+        server.StandardOutput.ReadLine();
+        Sql(@"insert into providers values (1, 'Ann', 'Smith', 'doctor@gmail.com');
+              insert into patient values (1, 'John', 'Doe', '555-0101', '(___) ___-____');
+              insert into service_type values (1, 'Adjustment');
+              insert into appointments values (1, 1, 1, 1, 1, 'New Patient', 'Bring x-rays', '2099-12-20 09:00', NULL);");
+    }
+
+    public void Sql(string sql)
+    {
+        using SqliteConnection db = new SqliteConnection($"Data Source={Folder}/chirowrite.db;Pooling=False");
+        db.Open();
+        using SqliteCommand command = db.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+
+    public string Query(string sql)
+    {
+        using SqliteConnection db = new SqliteConnection($"Data Source={Folder}/chirowrite.db;Pooling=False");
+        db.Open();
+        using SqliteCommand command = db.CreateCommand();
+        command.CommandText = sql;
+        return Convert.ToString(command.ExecuteScalar());
+    }
+
+    // Runs googleinterface.exe from its install folder, as Chirowrite does; the token folder is "../tokens".
+    public (int ExitCode, string Output) Run(string arguments)
+    {
+        ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Folder, "GoogleInterface/googleinterface.exe"), arguments)
+        {
+            WorkingDirectory = Path.Combine(Folder, "GoogleInterface"),
+            RedirectStandardOutput = true,
+            RedirectStandardInput = true,
+        };
+        using Process process = Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
+    // The provider's calendar as the Calendar stand-in keeps it in the token folder.
+    public JsonArray Events(string user = "doctor@gmail.com")
+    {
+        string file = Path.Combine(Folder, "tokens", "Google.Apis.Calendar.v3.Data.Event[]-" + user);
+        return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)).AsArray() : new JsonArray();
+    }
+
+    public void Dispose()
+    {
+        server?.Kill(true);
+        server?.WaitForExit();
+        Directory.Delete(Folder, true);
+    }
+
+    static void Copy(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+    }
+}
