@@ -11,6 +11,7 @@ public class SyncArgumentsTests
     [InlineData(true, "command=3 file=tokens email=doctor@gmail.com appointmentid=1")]
     [InlineData(true, "command=1 file=tokens email=doctor@gmail.com appointmentid=1 appstart=2026-12-20T09:00 append=2026-12-20T09:30")]
     [InlineData(false, "command=1 file=tokens email=doctor@gmail.com appointmentid=1 append=2026-12-20T09:30")]
+    [InlineData(false, "command=2 file=tokens email=doctor@gmail.com appointmentid=1 appstart=2026-12-20T09:00")]
     [InlineData(false, "command=0 email=doctor@gmail.com appointmentid=1")]
     [InlineData(false, "file=tokens email=doctor@gmail.com appointmentid=1")]
     [InlineData(false, "command=0 file=tokens appointmentid=1")]

@@ -641,6 +641,27 @@ namespace GoogleInterface
                             Console.WriteLine("Executing Event Update request...");
                             LogErrorToFile("Executing Event Update request...");
                         }
+                        if (String.IsNullOrEmpty(EventId))
+                        {
+                            EventId = GetEventId(SyncId, AppointmentId);
+                        }
+                        if (EventId != String.Empty)
+                        {
+                            var updateEvent = Service.Events.Get("primary", EventId).ExecuteAsync().Result;
+                            updateEvent.Start = new EventDateTime();
+                            updateEvent.Start.DateTime = Convert.ToDateTime(StartTime);
+                            updateEvent.End = new EventDateTime();
+                            updateEvent.End.DateTime = Convert.ToDateTime(EndTime);
+                            Service.Events.Update(updateEvent, "primary", EventId).ExecuteAsync().Wait();
+
+                            if (SyncId != null)
+                                MarkAsCompleted(SyncId, EventId, true);
+                        }
+                        else
+                        {
+                            if (SyncId != null)
+                                MarkAsCompleted(SyncId, EventId, false);
+                        }
                         break;
                     case CommandAction.Delete:
                         if (EventId == "")

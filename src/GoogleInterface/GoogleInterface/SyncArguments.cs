@@ -101,7 +101,7 @@ namespace GoogleInterface
                 return false;
             }
             //If create, get the parameters needed to create it.
-            if (CommandType == "1")
+            if (CommandType == "1" || CommandType == "2")
             {
                 if (String.IsNullOrEmpty(AppointmentStartTime))
                 {
