@@ -1,7 +1,7 @@
 // Stand-in for Chirowrite's SQL Server, which cannot be had here. It speaks as much TDS as System.Data.SqlClient
 // needs for GoogleInterface (no TLS, any login, SQL batches and sp_executesql calls) and runs each statement on a
 // SQLite database file through Microsoft.Data.Sqlite, created from chirowrite.sql when the file does not exist.
-// Usage: dotnet SqlServer.dll [port] [database file]      (defaults: 1433, chirowrite.db)
+// Usage: dotnet SqlServer.dll [port] [database file]      (defaults: 1433, chirowrite.db; port 0 takes a free one)
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,7 +23,7 @@ if (!File.Exists(database.Substring("Data Source=".Length)))
 
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
-Console.WriteLine($"listening on 127.0.0.1,{port} with {database}");
+Console.WriteLine($"listening on 127.0.0.1,{((IPEndPoint)listener.LocalEndpoint).Port} with {database}");
 while (true)
 {
     TcpClient client = listener.AcceptTcpClient();

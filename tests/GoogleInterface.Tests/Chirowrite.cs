@@ -1,13 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
 // Lays Chirowrite out in a temporary folder as the README does: its config, GoogleInterface's build in GoogleInterface/,
-// the stand-in Google token in tokens/, and the SQL Server stand-in on a free port with a fresh database.
+// the stand-in Google token in tokens/, and the SQL Server stand-in on a port it finds free, with a fresh database.
 sealed class Chirowrite : IDisposable
 {
     static readonly string Build = AppContext.BaseDirectory;
@@ -19,23 +17,21 @@ sealed class Chirowrite : IDisposable
 
     public Chirowrite(bool startServer = true)
     {
-        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        File.WriteAllText(Path.Combine(Folder, "chirowrite.exe.config"),
-            File.ReadAllText(Path.Combine(Root, "stubs/chirowrite/chirowrite.exe.config")).Replace("127.0.0.1", "127.0.0.1," + port));
         Copy(Path.Combine(Root, "src/GoogleInterface/GoogleInterface/bin", Configuration, "net10.0"), Path.Combine(Folder, "GoogleInterface"));
         Copy(Path.Combine(Root, "stubs/google"), Path.Combine(Folder, "tokens"));
-        if (!startServer)
-            return;
-        string serverDll = Path.Combine(Root, "stubs/SqlServer/bin", Configuration, "net10.0/SqlServer.dll");
-        server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" {port} \"{Folder}/chirowrite.db\"") { RedirectStandardOutput = true });
-        server.StandardOutput.ReadLine();
-        Sql(@"insert into providers values (1, 'Ann', 'Smith', 'doctor@gmail.com');
-              insert into patient values (1, 'John', 'Doe', '555-0101', '(___) ___-____');
-              insert into service_type values (1, 'Adjustment');
-              insert into appointments values (1, 1, 1, 1, 1, 'New Patient', 'Bring x-rays', '2099-12-20 09:00', NULL);");
+        string address = "127.0.0.1,1"; // nothing listens there
+        if (startServer)
+        {
+            string serverDll = Path.Combine(Root, "stubs/SqlServer/bin", Configuration, "net10.0/SqlServer.dll");
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{serverDll}\" 0 \"{Folder}/chirowrite.db\"") { RedirectStandardOutput = true });
+            address = server.StandardOutput.ReadLine().Split(' ')[2];
+            Sql(@"insert into providers values (1, 'Ann', 'Smith', 'doctor@gmail.com');
+                  insert into patient values (1, 'John', 'Doe', '555-0101', '(___) ___-____');
+                  insert into service_type values (1, 'Adjustment');
+                  insert into appointments values (1, 1, 1, 1, 1, 'New Patient', 'Bring x-rays', '2099-12-20 09:00', NULL);");
+        }
+        File.WriteAllText(Path.Combine(Folder, "chirowrite.exe.config"),
+            File.ReadAllText(Path.Combine(Root, "stubs/chirowrite/chirowrite.exe.config")).Replace("127.0.0.1", address));
     }
 
     public void Sql(string sql)

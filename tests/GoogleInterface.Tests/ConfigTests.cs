@@ -16,7 +16,7 @@ public class ConfigTests
     {
         using Chirowrite chirowrite = new Chirowrite(startServer: false);
         var (exitCode, output) = chirowrite.Run("command=0 file=../tokens email=doctor@gmail.com appointmentid=1");
-        Assert.Equal(1, exitCode);
+        Assert.True(exitCode == 1, output);
         Assert.DoesNotContain("Beginning Auth", output);
     }
 }
