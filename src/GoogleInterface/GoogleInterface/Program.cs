@@ -664,7 +664,7 @@ namespace GoogleInterface
                         }
                         break;
                     case CommandAction.Delete:
-                        if (EventId == "")
+                        if (String.IsNullOrEmpty(EventId))
                         {
                             EventId = GetEventId(SyncId, AppointmentId);
                         }
@@ -677,7 +677,7 @@ namespace GoogleInterface
                                     Console.WriteLine("Executing Event Delete request...");
                                     LogErrorToFile("Executing Event Delete request...");
                                 }
-                                Service.Events.Delete("primary", EventId).ExecuteAsync();
+                                Service.Events.Delete("primary", EventId).ExecuteAsync().Wait();
 
                                 if (SyncId != null)
                                     MarkAsCompleted(SyncId, EventId, true);
