@@ -144,15 +144,15 @@ namespace GoogleInterface
         public void WriteUsage()
         {
             Console.WriteLine("Usage: googleinterface.exe key=value ...");
-            Console.WriteLine("  " + c_commandType + "=N        0 config, 1 insert, 2 update, 3 delete, 4 run the google sync queue.");
-            Console.WriteLine("  " + c_argFile + "=PATH        folder of the provider's google OAuth token (not needed with command=4).");
+            Console.WriteLine("  " + c_commandType + "=N         0 config, 1 insert, 2 update, 3 delete, 4 run the google sync queue.");
+            Console.WriteLine("  " + c_argFile + "=PATH         folder of the provider's google OAuth token (not needed with command=4).");
             Console.WriteLine("  " + c_email + "=EMAIL       the provider's google account, or XXX to take it from the appointment's provider.");
             Console.WriteLine("  " + c_appointmentId + "=ID  the chirowrite appointment to synchronize.");
             Console.WriteLine("  " + c_appointmentStart + "=DATE     the appointment start time (insert and update).");
             Console.WriteLine("  " + c_appointmentEnd + "=DATE       the appointment end time (insert and update).");
             Console.WriteLine("  " + c_extId + "=ID     the google event id, if known.");
             Console.WriteLine("  " + c_syncid + "=ID         the google_sync_queue row to mark.");
-            Console.WriteLine("  " + c_argAppName + "=NAME        friendly application name.");
+            Console.WriteLine("  " + c_argAppName + "=NAME         friendly application name.");
             Console.WriteLine("  " + c_debugMode + "=on          print and log each step.");
         }
 
