@@ -34,16 +34,8 @@ sealed class Chirowrite : IDisposable
             File.ReadAllText(Path.Combine(Root, "stubs/chirowrite/chirowrite.exe.config")).Replace("127.0.0.1", address));
     }
 
-    public void Sql(string sql)
-    {
-        using SqliteConnection db = new SqliteConnection($"Data Source={Folder}/chirowrite.db;Pooling=False");
-        db.Open();
-        using SqliteCommand command = db.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    public string Query(string sql)
+    // Runs SQL on the stand-in's database file; gives the first value of the first row, if any.
+    public string Sql(string sql)
     {
         using SqliteConnection db = new SqliteConnection($"Data Source={Folder}/chirowrite.db;Pooling=False");
         db.Open();

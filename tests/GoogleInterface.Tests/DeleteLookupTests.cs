@@ -15,11 +15,11 @@ public class DeleteLookupTests
 
         chirowrite.Run(Delete + " externalid=" + id + " syncid=2");
         Assert.Empty(chirowrite.Events());
-        Assert.Equal("complete", chirowrite.Query("select status from google_sync_queue where sync_id = 2"));
+        Assert.Equal("complete", chirowrite.Sql("select status from google_sync_queue where sync_id = 2"));
 
         var (_, output) = chirowrite.Run(Delete + " externalid=" + id + " syncid=3 debug=on");
         Assert.Contains("ERROR: Not Found", output);
-        Assert.Equal("", chirowrite.Query("select status from google_sync_queue where sync_id = 3"));
+        Assert.Equal("", chirowrite.Sql("select status from google_sync_queue where sync_id = 3"));
     }
 
     [Fact]
@@ -33,7 +33,7 @@ public class DeleteLookupTests
         chirowrite.Run(Delete + " syncid=2");
 
         Assert.Empty(chirowrite.Events());
-        Assert.Equal("complete", chirowrite.Query("select status from google_sync_queue where sync_id = 2"));
+        Assert.Equal("complete", chirowrite.Sql("select status from google_sync_queue where sync_id = 2"));
     }
 
     [Fact]
@@ -43,9 +43,9 @@ public class DeleteLookupTests
         chirowrite.Sql("insert into google_sync_queue values (5, 3, 1, 'command=3', NULL, NULL);");
 
         chirowrite.Run(Delete + " externalid= syncid=5");
-        Assert.Equal("attempt1", chirowrite.Query("select status from google_sync_queue where sync_id = 5"));
+        Assert.Equal("attempt1", chirowrite.Sql("select status from google_sync_queue where sync_id = 5"));
         chirowrite.Run(Delete + " externalid= syncid=5");
-        Assert.Equal("attempt2", chirowrite.Query("select status from google_sync_queue where sync_id = 5"));
+        Assert.Equal("attempt2", chirowrite.Sql("select status from google_sync_queue where sync_id = 5"));
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class DeleteLookupTests
 
         Assert.Equal(0, exitCode);
         Assert.Contains("This email is not a google calendar email. Exiting...", output);
-        Assert.Equal("attempt1", chirowrite.Query("select status from google_sync_queue where sync_id = 4"));
+        Assert.Equal("attempt1", chirowrite.Sql("select status from google_sync_queue where sync_id = 4"));
         Assert.Empty(chirowrite.Events());
     }
 }

@@ -23,8 +23,8 @@ public class InsertUpdateTests
         Assert.StartsWith("2026-12-20T09:00:00", (string)calendarEvent["Start"]["DateTime"]);
         Assert.StartsWith("2026-12-20T09:30:00", (string)calendarEvent["End"]["DateTime"]);
         string id = (string)calendarEvent["Id"];
-        Assert.Equal(id, chirowrite.Query("select ext_event_id from appointments where appointment_id = 1"));
-        Assert.Equal("complete " + id, chirowrite.Query("select status || ' ' || ext_event_id from google_sync_queue where sync_id = 7"));
+        Assert.Equal(id, chirowrite.Sql("select ext_event_id from appointments where appointment_id = 1"));
+        Assert.Equal("complete " + id, chirowrite.Sql("select status || ' ' || ext_event_id from google_sync_queue where sync_id = 7"));
     }
 
     [Fact]
@@ -65,6 +65,6 @@ public class InsertUpdateTests
         Assert.Equal("New Patient", (string)calendarEvent["Summary"]);
         Assert.StartsWith("2026-12-21T14:00:00", (string)calendarEvent["Start"]["DateTime"]);
         Assert.StartsWith("2026-12-21T15:00:00", (string)calendarEvent["End"]["DateTime"]);
-        Assert.Equal("complete " + calendarEvent["Id"], chirowrite.Query("select status || ' ' || ext_event_id from google_sync_queue where sync_id = 2"));
+        Assert.Equal("complete " + calendarEvent["Id"], chirowrite.Sql("select status || ' ' || ext_event_id from google_sync_queue where sync_id = 2"));
     }
 }

@@ -19,8 +19,8 @@ public class QueueTests
         var (exitCode, _) = chirowrite.Run("command=4");
 
         Assert.Equal(0, exitCode);
-        Assert.Equal("2", chirowrite.Query("select count(*) from google_sync_queue where sync_id in (1, 2) and status = 'complete'"));
+        Assert.Equal("2", chirowrite.Sql("select count(*) from google_sync_queue where sync_id in (1, 2) and status = 'complete'"));
         JsonNode calendarEvent = Assert.Single(chirowrite.Events());
-        Assert.Equal(chirowrite.Query("select ext_event_id from appointments where appointment_id = 1"), (string)calendarEvent["Id"]);
+        Assert.Equal(chirowrite.Sql("select ext_event_id from appointments where appointment_id = 1"), (string)calendarEvent["Id"]);
     }
 }
