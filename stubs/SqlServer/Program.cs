@@ -9,10 +9,11 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-string database = "Data Source=" + Path.GetFullPath(args.Length > 1 ? args[1] : "chirowrite.db");
+string file = Path.GetFullPath(args.Length > 1 ? args[1] : "chirowrite.db");
+string database = "Data Source=" + file;
 byte[] collation = { 0x7F, 0x00, 0x00, 0x00, 52 }; // invariant locale, sort id 52 (SQL_Latin1_General_CP1_CI_AS)
 
-if (!File.Exists(database.Substring("Data Source=".Length)))
+if (!File.Exists(file))
 {
     using var db = new SqliteConnection(database);
     db.Open();
