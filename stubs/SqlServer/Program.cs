@@ -5,7 +5,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
@@ -128,7 +127,7 @@ void Execute(BinaryWriter reply, string sql, List<(string, object?)> parameters)
         using var db = new SqliteConnection(database);
         db.Open();
         using SqliteCommand command = db.CreateCommand();
-        command.CommandText = OuterJoin(sql);
+        command.CommandText = sql;
         foreach ((string name, object? value) in parameters)
             command.Parameters.AddWithValue(name, value ?? DBNull.Value);
         using SqliteDataReader reader = command.ExecuteReader();
@@ -173,21 +172,6 @@ void Execute(BinaryWriter reply, string sql, List<(string, object?)> parameters)
         reply.Write(1);
         WriteDone(reply, 0x02, 0);
     }
-}
-
-// SQL Server's old outer join "FROM t1 x, t2 y WHERE ... x.c*=y.c ...": a LEFT JOIN of y whose ON clause takes the
-// *= condition and every other condition on y, so that those do not drop rows of x.
-string OuterJoin(string sql)
-{
-    Match from = Regex.Match(sql, @"FROM\s+(\w+)\s+(\w+)\s*,\s*(\w+)\s+(\w+)\s+WHERE\s+(.*?)(\s+ORDER\s+BY\s.*)?$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    if (!from.Success || !from.Groups[5].Value.Contains("*="))
-        return sql;
-    string[] conditions = Regex.Split(from.Groups[5].Value, @"\s+and\s+", RegexOptions.IgnoreCase);
-    bool OnInner(string condition) => condition.Contains("*=") || Regex.IsMatch(condition, @"\b" + from.Groups[4].Value + @"\.");
-    string on = string.Join(" AND ", conditions.Where(OnInner)).Replace("*=", "=");
-    string where = string.Join(" AND ", conditions.Where(c => !OnInner(c)));
-    return sql.Substring(0, from.Index) + $"FROM {from.Groups[1]} {from.Groups[2]} LEFT JOIN {from.Groups[3]} {from.Groups[4]} ON {on}"
-        + (where == "" ? "" : " WHERE " + where) + from.Groups[6].Value;
 }
 
 void WriteBVarChar(BinaryWriter writer, string text)

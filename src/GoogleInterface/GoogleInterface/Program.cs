@@ -869,7 +869,7 @@ namespace GoogleInterface
             ArrayList sEvents = new ArrayList();
             ArrayList sSyncs = new ArrayList();
 
-            szSql = "Select g.sync_id, g.arguments, g.appointment_id, g.ext_event_id FROM google_sync_queue g, appointments a WHERE (g.status!='complete' or g.status is null) and g.appointment_id*=a.appointment_id and a.start_dt>'" + DateTime.Today.ToString("u").Substring(0, 10) + "' Order by sync_id ASC";
+            szSql = "Select g.sync_id, g.arguments, g.appointment_id, g.ext_event_id FROM google_sync_queue g LEFT OUTER JOIN appointments a ON g.appointment_id=a.appointment_id and a.start_dt>'" + DateTime.Today.ToString("u").Substring(0, 10) + "' WHERE (g.status!='complete' or g.status is null) Order by sync_id ASC";
             drReader = dbHelper.ExecuteReader(gDBConnection1, CommandType.Text, szSql);
 
             while (drReader.Read())
