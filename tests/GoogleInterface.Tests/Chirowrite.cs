@@ -45,18 +45,23 @@ sealed class Chirowrite : IDisposable
     }
 
     // Runs googleinterface.exe from its install folder, as Chirowrite does; the token folder is "../tokens".
-    public (int ExitCode, string Output) Run(string arguments)
+    // With terminal, its input and output are a pseudo-terminal (script's) that nobody types into, like a console
+    // nobody watches. A run still going after a minute is killed.
+    public (int ExitCode, string Output) Run(string arguments, bool terminal = false)
     {
-        ProcessStartInfo start = new ProcessStartInfo(Path.Combine(Folder, "GoogleInterface/googleinterface.exe"), arguments)
+        string program = Path.Combine(Folder, "GoogleInterface/googleinterface.exe");
+        ProcessStartInfo start = new ProcessStartInfo(terminal ? "script" : program, terminal ? $"-qec \"{program} {arguments}\" /dev/null" : arguments)
         {
             WorkingDirectory = Path.Combine(Folder, "GoogleInterface"),
             RedirectStandardOutput = true,
             RedirectStandardInput = true,
         };
         using Process process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd();
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(60000))
+            process.Kill(true);
         process.WaitForExit();
-        return (process.ExitCode, output);
+        return (process.ExitCode, output.Result);
     }
 
     // The provider's calendar as the Calendar stand-in keeps it in the token folder.

@@ -23,4 +23,19 @@ public class QueueTests
         JsonNode calendarEvent = Assert.Single(chirowrite.Events());
         Assert.Equal(chirowrite.Sql("select ext_event_id from appointments where appointment_id = 1"), (string)calendarEvent["Id"]);
     }
+
+    [Fact]
+    public void QueueRunGoesPastARowWithRefusedArgumentsInAConsole()
+    {
+        using Chirowrite chirowrite = new Chirowrite();
+        chirowrite.Sql(@"insert into google_sync_queue values (1, 2, 1, 'command=2 file=""../tokens"" email=""doctor@gmail.com"" appointmentid=""1""', NULL, NULL);
+            insert into google_sync_queue values (2, 1, 1, 'command=1 file=""../tokens"" email=""doctor@gmail.com"" appointmentid=""1"" appstart=""2026-12-20 09:00"" append=""2026-12-20 09:30""', NULL, NULL);");
+
+        var (exitCode, output) = chirowrite.Run("command=4", terminal: true);
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Usage: googleinterface.exe", output);
+        Assert.DoesNotContain("Unhandled exception", output);
+        Assert.Equal("complete", chirowrite.Sql("select status from google_sync_queue where sync_id = 2"));
+    }
 }

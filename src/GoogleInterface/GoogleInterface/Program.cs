@@ -61,7 +61,8 @@ namespace GoogleInterface
                     Console.WriteLine("not valid: " + syncArguments.ToString());
                     LogErrorToFile("not valid: " + syncArguments.ToString());
                 }
-                Console.ReadKey();
+                if (!Console.IsInputRedirected)
+                    Console.ReadKey();
                 System.Environment.Exit(1);
             }
             if (syncArguments.CommandType != null)
@@ -895,6 +896,7 @@ namespace GoogleInterface
                     procInfo.FileName = "googleinterface.exe";
                     procInfo.Arguments = strCmdText;
                     procInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    procInfo.RedirectStandardInput = true;
                     LogErrorToFile("START GoogleSync");
                     LogErrorToFile(procInfo.FileName);
                     LogErrorToFile(procInfo.Arguments);
