@@ -63,10 +63,10 @@ namespace GoogleInterface
                     case c_email:
                         Email = val;
                         break;
-                    case "appstart":
+                    case c_appointmentStart:
                         AppointmentStartTime = val;
                         break;
-                    case "append":
+                    case c_appointmentEnd:
                         AppointmentEndTime = val;
                         break;
                     case c_syncid:
