@@ -18,7 +18,7 @@ namespace GoogleInterface
 {
     class Program
     {
-        private static string ApplicationStartPath = @Environment.CurrentDirectory.ToString();
+        private static string ApplicationStartPath = Environment.CurrentDirectory;
         private const int EXIT_CODE_SUCCESS = 0;
         private static SqlConnection gDBConnection1;
         private static bool bDebugMode ;
