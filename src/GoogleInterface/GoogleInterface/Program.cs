@@ -224,8 +224,8 @@ namespace GoogleInterface
                 Initializer.ApplicationName = "Calendar API Sample"; 
                 CalendarService Service = new CalendarService(Initializer);
 
-                var x = Service.CalendarList.List().ExecuteAsync();  
-                foreach (var entry in x.Result.Items) 
+                var calendarList = Service.CalendarList.List().ExecuteAsync();  
+                foreach (var entry in calendarList.Result.Items) 
                 { }
 
                 switch (action) 
@@ -247,8 +247,8 @@ namespace GoogleInterface
                         }
                         try
                         {
-                            var jobject = Service.Events.Get("primary", EventId).ExecuteAsync();
-                            if (jobject.Result != null)
+                            var existingEvent = Service.Events.Get("primary", EventId).ExecuteAsync();
+                            if (existingEvent.Result != null)
                             {
                                 Console.WriteLine("Appointment Exists Already...");
                                 LogErrorToFile("Appointment Exists Already...");
